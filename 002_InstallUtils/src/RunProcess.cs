@@ -69,6 +69,7 @@ namespace InstallUtils
                     if (!RunProc.HasExited)
                     {
                         RunProc.Kill();
+                        RunProc.WaitForExit();
                         // Assigning rather than appending puts the timeout note first; the error
                         // stream text is added after it.
                         _errOutput = sExeFile + " process timed out! ";

@@ -49,7 +49,8 @@ namespace CT.IFC.Web
         {
             if (!m_closed && (m_readingChunk == null || m_readingChunk.Position >= m_readingChunk.Length))
             {
-                m_readingChunk = new MemoryStream(m_chunks.Dequeue());
+                // Dequeue returns null once Close has aborted the queue, which ends the stream too.
+                m_readingChunk = new MemoryStream(m_chunks.Dequeue() ?? new Byte[0]);
                 // An empty chunk is the end marker: reading it closes the stream, so later reads
                 // return 0.
                 if (m_readingChunk.Length == 0) Close();
@@ -108,8 +109,9 @@ namespace CT.IFC.Web
 
         public void FinishWriting()
         {
-            this.Flush();
-            // Flush throws if the stream is already closed, so FinishWriting cannot follow Close.
+            // Unlike Flush this does not throw after Close: the reader is gone then, and the
+            // aborted queue drops what is added.
+            AddCurrentWritingChunk();
             m_chunks.Enqueue(new Byte[0]);
         }
 
@@ -117,6 +119,8 @@ namespace CT.IFC.Web
         {
             base.Close();
             m_closed = true;
+            // Wakes a reader that is still waiting for a chunk.
+            m_chunks.Abort();
         }
 
         #region stream impl

@@ -198,6 +198,10 @@ namespace CT.IFC.Web
                 {
                     Trace.TraceError("error reading request input stream:{0}", ioe);
                 }
+                catch (ObjectDisposedException)
+                {
+                    // The handler closed inputChunks without reading the whole body.
+                }
                 finally
                 {
                     inputChunks.FinishWriting();

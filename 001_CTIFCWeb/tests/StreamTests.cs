@@ -35,7 +35,7 @@ namespace CT.IFC.Web.Tests
         }
 
         [Fact]
-        public void ReaderBlocksUntilTheWriterSendsAChunk()
+        public void ReaderBlocksUntilAChunkComesOrTheStreamIsClosed()
         {
             ChunkStream stream = new ChunkStream(4, 1);
             Task<int> read = Task.Run(() => stream.Read(new byte[8], 0, 8));
@@ -43,6 +43,14 @@ namespace CT.IFC.Web.Tests
             stream.Write(new byte[] { 1, 2, 3, 4, 5, 6 }, 0, 6);
             stream.FinishWriting();
             Assert.Equal(6, read.Result);
+
+            ChunkStream closed = new ChunkStream(4, 1);
+            Task<bool> waiting = Task.Run(() => closed.IsReadChunkAvailable());
+            Assert.False(waiting.Wait(200));
+            closed.Close();
+            Assert.True(waiting.Wait(5000));
+            Assert.False(waiting.Result);
+            closed.FinishWriting();
         }
 
         [Fact]

@@ -91,12 +91,20 @@ namespace CT.IFC.Web.Tests
         }
 
         [Fact]
-        public void ExtensionsAreFoundByTheirNameOnTheNamedService()
+        public void ExtensionsAreFoundByNameAndAnUnknownServiceIsNotFound()
         {
+            // Bodies that the handler gives up on must not bring the host down.
+            byte[] body = new byte[300 * 1024];
+            new Random(7).NextBytes(body);
+            for (int i = 0; i < 5; i++)
+            {
+                ByteArrayContent content = new ByteArrayContent(body);
+                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+                Assert.Equal(HttpStatusCode.NotFound, client.PostAsync("Nowhere/MapServer/EchoService.agsx", content).Result.StatusCode);
+            }
             HttpResponseMessage response = client.GetAsync("Rivers/MapServer/InspireViewService.agsx?x=2").Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("x=2", Header(response, "X-Echo-Query"));
-            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("Nowhere/MapServer/EchoService.agsx").Result.StatusCode);
         }
 
         [Fact]

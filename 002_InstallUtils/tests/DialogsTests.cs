@@ -102,6 +102,7 @@ namespace InstallUtils.Tests
                 string picked = dialogs.BrowseForFile("Pick", Path.GetTempPath(), "All files|*.*", 1, nameOnly);
                 Assert.Equal(nameOnly ? Path.GetFileName(file) : file, picked);
             }
+            File.Delete(file);
         }
 
         [Fact]

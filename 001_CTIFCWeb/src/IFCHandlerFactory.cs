@@ -71,7 +71,8 @@ namespace CT.IFC.Web
             Hashtable ifcServices = (Hashtable)HttpRuntime.Cache[cacheKeyIdentifier];
             if (ifcServices == null)
             {
-                ifcServices = new Hashtable();
+                // Synchronized, as requests for services not yet cached add to it at the same time.
+                ifcServices = Hashtable.Synchronized(new Hashtable());
                 // A sliding 10-second expiry, so the service lookup table is dropped after 10
                 // seconds without use.
                 HttpRuntime.Cache.Insert(cacheKeyIdentifier, ifcServices, null, System.Web.Caching.Cache.NoAbsoluteExpiration, new TimeSpan(0, 0, 10));
@@ -81,8 +82,8 @@ namespace CT.IFC.Web
             extensionName = Regex.Replace(extensionName, "/+", "/");
             // Removes the application path and the slash after it; for application path "/app" and
             // "/app/folder/Svc/MapServer/EchoService" this gives
-            // "folder/Svc/MapServer/EchoService".
-            String path = extensionName.Remove(0, ctx.Request.ApplicationPath.Length+1);
+            // "folder/Svc/MapServer/EchoService". At the site root only the one slash is removed.
+            String path = extensionName.Remove(0, ctx.Request.ApplicationPath.TrimEnd('/').Length+1);
             String ecp = ctx.Server.UrlDecode(path);
             ServiceInfo serviceInfo = (ServiceInfo)ifcServices[ecp.ToLower()];
             if (serviceInfo == null)
@@ -97,7 +98,7 @@ namespace CT.IFC.Web
                     serviceInfo.ServerObjectName = propNames.Length == 4 ? propNames[1] : propNames[0];
                     serviceInfo.ServerObjectType = propNames.Length == 4 ? propNames[2] : propNames[1];
                     serviceInfo.ServerObjectExtensionType = propNames.Length == 4 ? propNames[3] : propNames[2];
-                    serviceInfo.Url = ctx.Request.ApplicationPath + "/" + ecp;
+                    serviceInfo.Url = ctx.Request.ApplicationPath.TrimEnd('/') + "/" + ecp;
                     serviceInfo.Type = serviceInfo.ServerObjectExtensionType;
                     serviceInfo.IsServiceCatalog = false;
 

@@ -56,8 +56,9 @@ namespace CT.IFC.Web
         /// and response http information.</param>
         public virtual void ProcessRequest(HttpContext context)
         {
-            // Both catch blocks only set status and description, so a failure after the response
-            // body has started streaming cannot change what the client already received.
+            // Both catch blocks only set status and description, and only while output is still
+            // buffered: once the response body has started streaming its headers are sent, and a
+            // failure cannot change what the client already received.
             try
             {
                 // Get the connection information
@@ -96,16 +97,22 @@ namespace CT.IFC.Web
                 // set the http status code and description of the HTTP response to be
                 // the same as the HTTP exception caught by this handler so that http clients get
                 // nice http error codes
-                context.Response.StatusCode = httpException.GetHttpCode();
-                context.Response.StatusDescription = httpException.Message;
+                if (context.Response.BufferOutput)
+                {
+                    context.Response.StatusCode = httpException.GetHttpCode();
+                    context.Response.StatusDescription = httpException.Message;
+                }
             }
             catch (Exception ex)
             {
                 // set the http status code and description of the HTTP response to be
                 // 500 - Internal server error so that any http clients can get a
                 // web server error.
-                context.Response.StatusCode = (int)System.Net.HttpStatusCode.InternalServerError;
-                context.Response.StatusDescription = ex.Message;
+                if (context.Response.BufferOutput)
+                {
+                    context.Response.StatusCode = (int)System.Net.HttpStatusCode.InternalServerError;
+                    context.Response.StatusDescription = ex.Message;
+                }
             }
         }
 
@@ -347,7 +354,15 @@ namespace CT.IFC.Web
                         outputChunks.FinishWriting();
                     }
                 });
-
+            }
+            finally
+            {
+                // Closing the input marks it closed, which stops a reader that is still between
+                // chunks.
+                inputChunks.Close();
+                // Also when the extension failed, the writer gets the end marker and is waited
+                // for, so it no longer writes to the response once this returns.
+                outputChunks.FinishWriting();
                 // Wait in a loop so a pulse that came before this thread reached Wait, or a
                 // spurious wakeup, is handled through the flag.
                 lock (responseWritingFinishedLock)
@@ -357,12 +372,6 @@ namespace CT.IFC.Web
                         Monitor.Wait(responseWritingFinishedLock);
                     }
                 }
-            }
-            finally
-            {
-                // Closing both streams marks them closed, which stops a reader that is still
-                // between chunks.
-                inputChunks.Close();
                 outputChunks.Close();
             }
         }

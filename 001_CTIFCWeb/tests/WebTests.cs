@@ -16,7 +16,11 @@ namespace CT.IFC.Web.Tests
         private Process host;
         public HttpClient Client = new HttpClient();
 
-        public WebHost()
+        public WebHost() : this(null)
+        {
+        }
+
+        protected WebHost(string appPath)
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -29,6 +33,7 @@ namespace CT.IFC.Web.Tests
             info.RedirectStandardOutput = true;
             // The test build has already built the application.
             info.EnvironmentVariables["NO_BUILD"] = "1";
+            if (appPath != null) info.EnvironmentVariables["APP_PATH"] = appPath;
             host = Process.Start(info);
             Client.BaseAddress = new Uri(host.StandardOutput.ReadLine() + "/");
             for (int i = 0; i < 120; i++)
@@ -49,6 +54,32 @@ namespace CT.IFC.Web.Tests
         {
             Process.Start("kill", "-TERM " + host.Id).WaitForExit();
             host.WaitForExit();
+        }
+    }
+
+    /// <summary>The same, with the application at the site root.</summary>
+    public class RootWebHost : WebHost
+    {
+        public RootWebHost() : base("/")
+        {
+        }
+    }
+
+    public class RootWebTests : IClassFixture<RootWebHost>
+    {
+        private HttpClient client;
+
+        public RootWebTests(RootWebHost host)
+        {
+            client = host.Client;
+        }
+
+        [Fact]
+        public void ExtensionsAreFoundAtTheSiteRoot()
+        {
+            HttpResponseMessage response = client.GetAsync("demo/Roads/MapServer/EchoService/some/path.agsx").Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("/some/path", response.Headers.GetValues("X-Echo-PathInfo").Single());
         }
     }
 

@@ -56,13 +56,14 @@ namespace InstallUtils
                     {
                         process.StartInfo.CreateNoWindow = true;
                     }
-                    // Stdout is read to the end before stderr. A batch file that fills the stderr
-                    // pipe first can block while this waits on stdout.
+                    // Stderr is read on another thread while stdout is read here, so a batch file
+                    // that fills the stderr pipe first does not block.
                     process.Start();
+                    System.Threading.Tasks.Task<string> errRead = process.StandardError.ReadToEndAsync();
                     // capture all output
                     spOutput = process.StandardOutput.ReadToEnd();
                     // capture all error output
-                    spErrOutput = process.StandardError.ReadToEnd();
+                    spErrOutput = errRead.Result;
                     // wait for process to exit    
                     process.WaitForExit();
                     // capture exit code
@@ -79,6 +80,7 @@ namespace InstallUtils
                             DisplayForm df = new DisplayForm("Error Running " + file, "Exit Code: " + exitCode.ToString(), spOutput);
                             df.ShowDialog(wrapper);
                             df.Close();
+                            df.Dispose();
                         }
 
                         returnMsg = spOutput;
@@ -99,8 +101,16 @@ namespace InstallUtils
                     {
                         // The process is killed here only if it is still running, for example
                         // after an exception thrown before WaitForExit.
-                        if (!process.HasExited)
-                            process.Kill();
+                        try
+                        {
+                            if (!process.HasExited)
+                                process.Kill();
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            // The process was never started
+                        }
+                        process.Dispose();
                         process = null;
                     }
                 }

@@ -33,6 +33,10 @@ namespace InstallUtils
             // Process start info calls for running a process containing .exe
             try
             {
+                // Nothing of an earlier run is kept
+                _stdOutput = null;
+                _errOutput = null;
+
                 // Clean up input data
                 if (sExeFile.Contains(Convert.ToChar(0).ToString()))
                     sExeFile = sExeFile.Replace(Convert.ToChar(0).ToString(), "");
@@ -54,9 +58,12 @@ namespace InstallUtils
                 RunProc = new Process();
                 RunProc.StartInfo = start;
 
-                // A negative timeout skips the wait, so the reads below block until the process
-                // closes its output streams.
+                // Both streams are read from the start, so a process that writes more than a pipe
+                // holds is not blocked. A negative timeout skips the wait, so the results below
+                // are waited for until the process closes its output streams.
                 RunProc.Start();
+                System.Threading.Tasks.Task<string> errRead = RunProc.StandardError.ReadToEndAsync();
+                System.Threading.Tasks.Task<string> stdRead = RunProc.StandardOutput.ReadToEndAsync();
 
                 // Allows the timeout on the running process to be set to
                 // infinite
@@ -77,10 +84,12 @@ namespace InstallUtils
                 }
 
                 // start running the process, and read in the output
-                _errOutput += RunProc.StandardError.ReadToEnd();
+                _errOutput += errRead.Result;
                 // Trailing line breaks are removed, so "1.0\r\n" becomes "1.0".
-                _stdOutput = RunProc.StandardOutput.ReadToEnd().TrimEnd('\r', '\n');
+                _stdOutput = stdRead.Result.TrimEnd('\r', '\n');
 
+                // The streams can close before the process has fully exited.
+                RunProc.WaitForExit();
                 // NOTE: This value may not be meaningful to all Exe files.
                 ToolExitCode = RunProc.ExitCode;
 
@@ -118,6 +127,7 @@ namespace InstallUtils
                         // The process was never started
                     }
 
+                    RunProc.Dispose();
                     RunProc = null;
                 }
             }

@@ -87,11 +87,24 @@ namespace InstallUtils
                 foreach (Process p in arrProcs)
                 {
                     int i = p.Id;
-                    // Opens a second handle by id. Only the last one is disposed in finally, so
-                    // earlier ones wait for finalization.
-                    localByName = Process.GetProcessById(i);
-                    localByName.CloseMainWindow();
+                    // Opens a second handle by id, disposed before the next one. A process that
+                    // has exited before its turn is skipped.
+                    try
+                    {
+                        localByName = Process.GetProcessById(i);
+                        localByName.CloseMainWindow();
+                    }
+                    catch (ArgumentException)
+                    {
+                        continue;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // Mono still finds its own child that has exited, and throws here.
+                        continue;
+                    }
                     localByName.WaitForExit(timeout);
+                    localByName.Dispose();
                 }
             }
             catch (Exception ex)
@@ -278,7 +291,8 @@ namespace InstallUtils
                 int timeoutMilliseconds = timeoutSeconds * 1000;
                 int millisec1 = Environment.TickCount;
                 TimeSpan tms = TimeSpan.FromMilliseconds(timeoutMilliseconds);
-                sc.Stop();                        // Stop the service
+                if (sc.Status != ServiceControllerStatus.Stopped)
+                    sc.Stop();                        // Stop the service
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, tms);
                 int millisec2 = Environment.TickCount;
                 // TickCount differences stay correct across its wraparound because the subtraction

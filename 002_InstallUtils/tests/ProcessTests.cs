@@ -43,6 +43,13 @@ namespace InstallUtils.Tests
             Assert.Equal("built part\n", batch.RunBatch(failing, dir, false, false));
             Assert.Equal("Error Running " + failing + "|Exit Code: 3|built part\n", shown);
 
+            // More error output than a pipe holds, before the output ends.
+            string noisy = Script("noisy.sh", "seq 40000 >&2; echo done; exit 1");
+            System.Threading.Tasks.Task<string> noisyRun = System.Threading.Tasks.Task.Run(() => batch.RunBatch(noisy, dir, true, false));
+            Assert.True(noisyRun.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal("done\n", noisyRun.Result);
+            Assert.NotEqual("", batch.RunBatch(Path.Combine(dir, "missing.sh"), dir, true, false));
+
             batch.WindowTitle = "No such window";
             Assert.Equal("", batch.RunBatch(Script("touch.sh", "touch ran"), dir, true, false));
             Assert.False(File.Exists(Path.Combine(dir, "ran")));
@@ -57,6 +64,9 @@ namespace InstallUtils.Tests
             Assert.Equal("warn\n", run.ErrOutput);
 
             Assert.False(new RunProcess().RunExe(Script("fail.sh", "exit 2"), "", 10));
+            // More output than a pipe holds.
+            Assert.True(run.RunExe(Script("big.sh", "exec seq 40000"), "", 10));
+            Assert.EndsWith("\n40000", run.StdOutput);
 
             run = new RunProcess();
             string slow = Script("slow.sh", "exec sleep 30");
@@ -97,6 +107,20 @@ namespace InstallUtils.Tests
                 utilities.CloseRunningProcess("iu-sleeper", 10);
                 Assert.True(process.HasExited);
                 Assert.False(utilities.CheckForRunningProcess("u-sleep"));
+            }
+
+            // A process that exits on its own while the one before it is waited for does not stop
+            // the ones after it from being closed.
+            string shell = Path.Combine(dir, "iu-shell");
+            File.Copy("/bin/sh", shell);
+            Executable(shell);
+            using (Process waited = Process.Start(shell, "-c \"trap '' TERM; sleep 3; true\""))
+            using (Process exiting = Process.Start(shell, "-c \"sleep 1; true\""))
+            using (Process last = Process.Start(shell, "-c \"sleep 30; true\""))
+            {
+                System.Threading.Thread.Sleep(500);
+                utilities.CloseRunningProcess("iu-shell", 10);
+                Assert.True(last.HasExited);
             }
         }
 

@@ -79,7 +79,7 @@ namespace CT.IFC.Web.Tests
         {
             HttpResponseMessage response = client.GetAsync("demo/Roads/MapServer/EchoService/some/path.agsx").Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("/some/path", response.Headers.GetValues("X-Echo-PathInfo").Single());
+            Assert.Equal("/some/path", WebTests.Header(response, "X-Echo-PathInfo"));
         }
     }
 
@@ -92,7 +92,7 @@ namespace CT.IFC.Web.Tests
             client = host.Client;
         }
 
-        private static string Header(HttpResponseMessage response, string name)
+        internal static string Header(HttpResponseMessage response, string name)
         {
             return response.Headers.GetValues(name).Single();
         }

@@ -4,7 +4,6 @@ using System.Threading;
 
 namespace CT.IFC.Web
 {
-    #region blocking queue
     /// <summary>
     /// Bounded FIFO queue: Enqueue blocks while full and Dequeue blocks while empty, until Abort.
     /// </summary>
@@ -82,5 +81,4 @@ namespace CT.IFC.Web
             }
         }
     }
-    #endregion
 }

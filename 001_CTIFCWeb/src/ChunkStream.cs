@@ -3,7 +3,6 @@ using System.IO;
 
 namespace CT.IFC.Web
 {
-    #region stream impls
     /// <summary>
     /// Stream that passes data between two threads as chunks of at most chunkSize bytes through a
     /// blocking queue; an empty chunk marks the end and closes the stream for the reader.
@@ -16,11 +15,11 @@ namespace CT.IFC.Web
         private BlockingFIFOQueue<byte[]> m_chunks = null;
         private volatile Boolean m_closed = false;
 
-        public ChunkStream(Int32 chunkSize, Int32 maxChunkLength)
+        public ChunkStream(Int32 chunkSize, Int32 maxQueuedChunks)
         {
             m_chunkSize = chunkSize;
             m_writingChunk = new MemoryStream(new Byte[m_chunkSize]);
-            m_chunks = new BlockingFIFOQueue<byte[]>(maxChunkLength);
+            m_chunks = new BlockingFIFOQueue<byte[]>(maxQueuedChunks);
         }
 
         /// <summary>
@@ -42,7 +41,7 @@ namespace CT.IFC.Web
                 totalRead += readCount;
                 CheckEmptyReadChunk();
             }
-            return totalRead == 0 && m_closed ? 0 : totalRead;
+            return totalRead;
         }
 
         private void CheckEmptyReadChunk()
@@ -173,5 +172,4 @@ namespace CT.IFC.Web
 
         #endregion
     }
-    #endregion
 }

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 
 namespace CT.IFC.Web
 {
-    #region handler factory
     public class IFCHandlerFactory : IHttpHandlerFactory
     {
         private HandlerFactory m_wrappedFactory = new HandlerFactory();
@@ -78,27 +77,27 @@ namespace CT.IFC.Web
                 HttpRuntime.Cache.Insert(cacheKeyIdentifier, ifcServices, null, System.Web.Caching.Cache.NoAbsoluteExpiration, new TimeSpan(0, 0, 10));
             }
             Match match = CACHE_KEY_RESOLVER.Match(baseUrl);
-            String extensionName = match.Groups[1].Value;
-            extensionName = Regex.Replace(extensionName, "/+", "/");
+            String extensionPath = match.Groups[1].Value;
+            extensionPath = Regex.Replace(extensionPath, "/+", "/");
             // Removes the application path and the slash after it; for application path "/app" and
             // "/app/folder/Svc/MapServer/EchoService" this gives
             // "folder/Svc/MapServer/EchoService". At the site root only the one slash is removed.
-            String path = extensionName.Remove(0, ctx.Request.ApplicationPath.TrimEnd('/').Length+1);
-            String ecp = ctx.Server.UrlDecode(path);
-            ServiceInfo serviceInfo = (ServiceInfo)ifcServices[ecp.ToLower()];
+            String path = extensionPath.Remove(0, ctx.Request.ApplicationPath.TrimEnd('/').Length+1);
+            String decodedPath = ctx.Server.UrlDecode(path);
+            ServiceInfo serviceInfo = (ServiceInfo)ifcServices[decodedPath.ToLower()];
             if (serviceInfo == null)
             {
-                serviceInfo = new ServiceInfo(ecp, ctx);
+                serviceInfo = new ServiceInfo(decodedPath, ctx);
                 if (!IsIFCExtension(serviceInfo.ServerObjectExtensionType))
                 {
                     // Four segments mean folder, service name, type and extension; three mean no
                     // folder.
-                    String[] propNames = path.Split(new Char[] { '/' });
-                    serviceInfo.FolderName = propNames.Length == 4 ? propNames[0] : "";
-                    serviceInfo.ServerObjectName = propNames.Length == 4 ? propNames[1] : propNames[0];
-                    serviceInfo.ServerObjectType = propNames.Length == 4 ? propNames[2] : propNames[1];
-                    serviceInfo.ServerObjectExtensionType = propNames.Length == 4 ? propNames[3] : propNames[2];
-                    serviceInfo.Url = ctx.Request.ApplicationPath.TrimEnd('/') + "/" + ecp;
+                    String[] segments = path.Split(new Char[] { '/' });
+                    serviceInfo.FolderName = segments.Length == 4 ? segments[0] : "";
+                    serviceInfo.ServerObjectName = segments.Length == 4 ? segments[1] : segments[0];
+                    serviceInfo.ServerObjectType = segments.Length == 4 ? segments[2] : segments[1];
+                    serviceInfo.ServerObjectExtensionType = segments.Length == 4 ? segments[3] : segments[2];
+                    serviceInfo.Url = ctx.Request.ApplicationPath.TrimEnd('/') + "/" + decodedPath;
                     serviceInfo.Type = serviceInfo.ServerObjectExtensionType;
                     serviceInfo.IsServiceCatalog = false;
 
@@ -115,7 +114,7 @@ namespace CT.IFC.Web
                 {
                     return null;
                 }
-                ifcServices[ecp.ToLower()] = serviceInfo;
+                ifcServices[decodedPath.ToLower()] = serviceInfo;
             }
 
             return serviceInfo;
@@ -155,5 +154,4 @@ namespace CT.IFC.Web
             }
         }
     }
-    #endregion
 }

@@ -13,7 +13,6 @@ using ESRI.ArcGIS.ADF.Connection.AGS;
 
 namespace CT.IFC.Web
 {
-    #region handler
     /// <summary>
     /// Forwards one request to a map server extension: the request body flows into inputChunks on a
     /// pool thread, the extension's answer flows out through outputChunks on a second pool thread,
@@ -281,8 +280,7 @@ namespace CT.IFC.Web
             inputChunks.IsReadChunkAvailable();
             try
             {
-                NetworkServiceRemoteHelper helper = ifcServiceHelper;
-                helper.WithNetWorkService(delegate(NetworkService service)
+                ifcServiceHelper.WithNetworkService(delegate(NetworkService service)
                 {
                     // The call order matters: processRequest, then every body chunk, then an empty
                     // chunk as end marker, then headers, then content.
@@ -296,19 +294,19 @@ namespace CT.IFC.Web
                             int cread = -1;
                             while ((cread = inputChunks.Read(cbuf, 0, cbuf.Length)) > 0)
                             {
-                                byte[] clen = null;
+                                byte[] chunk = null;
                                 // A full buffer is passed as is; a partial read is copied so the
                                 // extension gets an array of exactly the bytes read.
                                 if (cread == cbuf.Length)
                                 {
-                                    clen = cbuf;
+                                    chunk = cbuf;
                                 }
                                 else
                                 {
-                                    clen = new byte[cread];
-                                    Array.Copy(cbuf, 0, clen, 0, cread);
+                                    chunk = new byte[cread];
+                                    Array.Copy(cbuf, 0, chunk, 0, cread);
                                 }
-                                service.addRequestContentChunk(clen);
+                                service.addRequestContentChunk(chunk);
                             }
                         }
                         finally
@@ -430,7 +428,7 @@ namespace CT.IFC.Web
             m_serviceInfo = serviceInfo;
         }
 
-        public void WithNetWorkService(NetworkServiceHandler handlerClosure)
+        public void WithNetworkService(NetworkServiceHandler handlerClosure)
         {
             ESRI.ArcGIS.Server.IServerObjectManager sobjMgr = m_con.ServerObjectManager;
 
@@ -481,6 +479,4 @@ namespace CT.IFC.Web
     }
 
     internal delegate void NetworkServiceHandler(NetworkService service);
-
-    #endregion
 }

@@ -76,7 +76,7 @@ namespace InstallUtils
         public void CloseRunningProcess(string sProcessName, int timeoutSeconds)
         {
             Process[] arrProcs = null;
-            Process localByName = null;
+            Process localById = null;
 
             try
             {
@@ -86,13 +86,12 @@ namespace InstallUtils
 
                 foreach (Process p in arrProcs)
                 {
-                    int i = p.Id;
                     // Opens a second handle by id, disposed before the next one. A process that
                     // has exited before its turn is skipped.
                     try
                     {
-                        localByName = Process.GetProcessById(i);
-                        localByName.CloseMainWindow();
+                        localById = Process.GetProcessById(p.Id);
+                        localById.CloseMainWindow();
                     }
                     catch (ArgumentException)
                     {
@@ -103,8 +102,8 @@ namespace InstallUtils
                         // Mono still finds its own child that has exited, and throws here.
                         continue;
                     }
-                    localByName.WaitForExit(timeout);
-                    localByName.Dispose();
+                    localById.WaitForExit(timeout);
+                    localById.Dispose();
                 }
             }
             catch (Exception ex)
@@ -123,9 +122,9 @@ namespace InstallUtils
                     arrProcs = null;
                 }
                 
-                if (localByName != null)
+                if (localById != null)
                 {
-                    localByName.Dispose();
+                    localById.Dispose();
                 }
             }
         }
@@ -289,15 +288,15 @@ namespace InstallUtils
             {
                 sc = new ServiceController(serviceName);
                 int timeoutMilliseconds = timeoutSeconds * 1000;
-                int millisec1 = Environment.TickCount;
+                int ticksBeforeStop = Environment.TickCount;
                 TimeSpan tms = TimeSpan.FromMilliseconds(timeoutMilliseconds);
                 if (sc.Status != ServiceControllerStatus.Stopped)
                     sc.Stop();                        // Stop the service
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, tms);
-                int millisec2 = Environment.TickCount;
+                int ticksAfterStop = Environment.TickCount;
                 // TickCount differences stay correct across its wraparound because the subtraction
                 // is done in int.
-                tms = TimeSpan.FromMilliseconds(timeoutMilliseconds - (millisec2 - millisec1));
+                tms = TimeSpan.FromMilliseconds(timeoutMilliseconds - (ticksAfterStop - ticksBeforeStop));
                 sc.Start();                      // Restart the service
                 sc.WaitForStatus(ServiceControllerStatus.Running, tms);
             }
@@ -327,8 +326,6 @@ namespace InstallUtils
                 if (string.IsNullOrEmpty(sLog))
                     sLog = "Application";
 
-                string strMsg = sMessage;
-
                 if (string.IsNullOrEmpty(sSource))
                     sSource = "InstallUtils.Utilities";
 
@@ -339,7 +336,7 @@ namespace InstallUtils
 
                 if (!string.IsNullOrEmpty(sType))
                 {
-                    EventLogEntryType eletype = new EventLogEntryType();
+                    EventLogEntryType eletype;
 
                     // log msg type
                     switch (sType.ToLower())
@@ -360,12 +357,11 @@ namespace InstallUtils
 
                     // Unknown sType values are logged as Information. Typed entries always use
                     // event id 234.
-                    EventLog.WriteEntry(sSource, strMsg, eletype, 234);
+                    EventLog.WriteEntry(sSource, sMessage, eletype, 234);
                 }
                 else
                 {
-                    EventLog.WriteEntry(sSource, strMsg);
-                    return;
+                    EventLog.WriteEntry(sSource, sMessage);
                 }
             }
             catch (Exception)

@@ -76,7 +76,6 @@ namespace InstallUtils
                     if (!RunProc.HasExited)
                     {
                         RunProc.Kill();
-                        RunProc.WaitForExit();
                         // Assigning rather than appending puts the timeout note first; the error
                         // stream text is added after it.
                         _errOutput = sExeFile + " process timed out! ";
